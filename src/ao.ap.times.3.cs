@@ -1,0 +1,36 @@
+namespace App
+{
+    /// <summary>
+    /// One code entry, holding its symbol value and its bit length.
+    /// </summary>
+    internal struct CodeEntry
+    {
+        public int Symbol;
+
+        public int Length;
+    }
+
+    /// <summary>
+    /// Binary decoding tree node. Only leaves carry a meaningful Symbol.
+    /// </summary>
+    internal sealed class HuffmanNode
+    {
+        internal bool IsLeaf;
+
+        internal ushort Symbol;
+
+        internal HuffmanNode ZeroChild;
+
+        internal HuffmanNode OneChild;
+    }
+
+    /// <summary>
+    /// Decoding trees for one block.
+    /// </summary>
+    internal sealed class HuffmanCodes
+    {
+        internal HuffmanNode Literals;
+
+        internal HuffmanNode Distances;
+    }
+}
