@@ -519,11 +519,11 @@ namespace App
             internal void Write(byte[] data, int offset, int count)
             {
                 this.TotalWritten = this.TotalWritten + count;
-                // Only the first WindowSize bytes of the data are copied here, and position
+                // Only the last WindowSize bytes of the data are kept here, and position
                 // restarts at 0.
                 if (count >= this.WindowSize)
                 {
-                    Array.Copy(data, offset, this.buffer, 0, this.WindowSize);
+                    Array.Copy(data, offset + count - this.WindowSize, this.buffer, 0, this.WindowSize);
                     this.position = 0;
                     return;
                 }

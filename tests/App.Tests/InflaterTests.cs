@@ -90,6 +90,26 @@ namespace App.Tests
         }
 
         [Fact]
+        public void BackReferenceAfterLongStoredBlockReadsRecentOutput()
+        {
+            byte[] data = new byte[40000];
+            for (int i = 0; i < data.Length; i++)
+            {
+                data[i] = (byte)(i % 251);
+            }
+            MemoryStream input = new MemoryStream();
+            int length = data.Length ^ 44146;
+            input.Write(new byte[] { 0x0A, (byte)length, (byte)(length >> 8) }, 0, 3);
+            input.Write(data, 0, data.Length);
+            input.Write(new byte[] { 0x13, 0x08, 0x00 }, 0, 3);
+            input.Position = 0;
+            byte[] buffer = new byte[65536];
+            Assert.Equal(40003, new Inflater.InflateEngine(input).Read(buffer, 0, buffer.Length));
+            Assert.Equal(data, buffer[..40000]);
+            Assert.Equal(new byte[] { 90, 90, 90 }, buffer[40000..40003]);
+        }
+
+        [Fact]
         public void MapCodeKnowsTwoCodes()
         {
             Assert.Equal(-116, Inflater.MapCode(65));
