@@ -26,8 +26,13 @@ namespace App.Tests
 
         private static string Inflate(string base64)
         {
+            return Inflate(Convert.FromBase64String(base64));
+        }
+
+        private static string Inflate(byte[] data)
+        {
             MemoryStream output = new MemoryStream();
-            Inflater.CopyStream(new MemoryStream(Convert.FromBase64String(base64)), output);
+            Inflater.CopyStream(new MemoryStream(data), output);
             return Encoding.ASCII.GetString(output.ToArray());
         }
 
@@ -77,7 +82,7 @@ namespace App.Tests
         [Fact]
         public void HuffmanStreamCutShortThrowsOverflow()
         {
-            Assert.Throws<OverflowException>(() => Inflate(Convert.ToBase64String(new byte[] { 0x33, 0x31, 0x29, 0x39 })));
+            Assert.Throws<OverflowException>(() => Inflate(new byte[] { 0x33, 0x31, 0x29, 0x39 }));
         }
 
         [Theory]
@@ -86,7 +91,7 @@ namespace App.Tests
         [InlineData(new byte[] { 0x0F, 0x00, 0x00, 0x92, 0xFF, 0x7F })] // zero runs past the count
         public void BadDynamicHeaderThrowsInvalidData(byte[] data)
         {
-            Assert.Throws<InvalidDataException>(() => Inflate(Convert.ToBase64String(data)));
+            Assert.Throws<InvalidDataException>(() => Inflate(data));
         }
 
         [Fact]
