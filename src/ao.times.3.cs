@@ -158,6 +158,10 @@ namespace App
                     this.huffmanCodes = HuffmanTables.BuildCodes(literals, distances);
                     this.isEndOfBlock = false;
                 }
+                else
+                {
+                    throw new InvalidDataException("Invalid block type in compressed data.");
+                }
                 this.blockEndPosition = this.bitReader.BitPosition;
                 return true;
             }
@@ -173,8 +177,11 @@ namespace App
                 {
                     if (this.storedBytesRemaining > 0)
                     {
-                        int length = Math.Min(count, this.storedBytesRemaining);
-                        this.bitReader.ReadBytes(buffer, offset, length);
+                        int length = this.bitReader.ReadBytes(buffer, offset, Math.Min(count, this.storedBytesRemaining));
+                        if (length == 0)
+                        {
+                            throw new EndOfStreamException("Stored block ends early in compressed data.");
+                        }
                         // Stored bytes also go into the window, so later blocks can refer back to
                         // them.
                         this.window.Write(buffer, offset, length);
@@ -477,12 +484,14 @@ namespace App
 
             /// <summary>
             /// Reads the stream directly, bypassing bitBuffer, so it must only follow AlignToByte.
-            /// The position advances by the bytes actually read, which may be fewer than count.
+            /// The position advances by the bytes actually read, which may be fewer than count, and
+            /// that number is returned.
             /// </summary>
-            internal void ReadBytes(byte[] buffer, int offset, int count)
+            internal int ReadBytes(byte[] buffer, int offset, int count)
             {
                 int read = this.stream.Read(buffer, offset, count);
                 this.BitPosition += read << 3;
+                return read;
             }
         }
 

@@ -7,6 +7,21 @@ namespace App.Tests
 {
     public class InflaterTests
     {
+        /// <summary>
+        /// Hands out at most 7 bytes per Read, as a pipe or socket may.
+        /// </summary>
+        private sealed class ShortReadStream : MemoryStream
+        {
+            public ShortReadStream(byte[] data) : base(data)
+            {
+            }
+
+            public override int Read(byte[] buffer, int offset, int count)
+            {
+                return base.Read(buffer, offset, Math.Min(count, 7));
+            }
+        }
+
         // Made by ../shared/tools/encode.py: "Hello, stored world!" with --stored, and MultiBlockText
         // with --block 125 (dynamic, empty stored, dynamic, empty stored, then fixed blocks).
         private const string Stored = "C2asSGVsbG8sIHN0b3JlZCB3b3JsZCE=";
@@ -31,8 +46,13 @@ namespace App.Tests
 
         private static string Inflate(byte[] data)
         {
+            return Inflate(new MemoryStream(data));
+        }
+
+        private static string Inflate(Stream input)
+        {
             MemoryStream output = new MemoryStream();
-            Inflater.CopyStream(new MemoryStream(data), output);
+            Inflater.CopyStream(input, output);
             return Encoding.ASCII.GetString(output.ToArray());
         }
 
@@ -47,6 +67,7 @@ namespace App.Tests
             Assert.Equal("Hello, stored world!", Inflate(Stored));
             Assert.Equal(MultiBlockText, Inflate(MultiBlock));
             Assert.Equal("abcabcabcabcabcabcabcabcX", Inflate(Fixed));
+            Assert.Equal("Hello, stored world!", Inflate(new ShortReadStream(Convert.FromBase64String(Stored))));
         }
 
         [Fact]
@@ -80,9 +101,10 @@ namespace App.Tests
         }
 
         [Fact]
-        public void HuffmanStreamCutShortThrowsOverflow()
+        public void StreamCutShortThrows()
         {
             Assert.Throws<OverflowException>(() => Inflate(new byte[] { 0x33, 0x31, 0x29, 0x39 }));
+            Assert.Throws<EndOfStreamException>(() => Inflate(Convert.FromBase64String(Stored)[..10]));
         }
 
         [Theory]
