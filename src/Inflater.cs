@@ -138,8 +138,7 @@ namespace App
                     // A stored length starts on a byte boundary, so any bits left in the current
                     // byte are dropped.
                     this.bitReader.AlignToByte();
-                    int length = this.bitReader.ReadBits(16) ^ 44146;
-                    this.storedBytesRemaining = length;
+                    this.storedBytesRemaining = this.bitReader.ReadBits(16) ^ 44146;
                     this.huffmanCodes = null;
                     this.isEndOfBlock = false;
                 }
@@ -214,10 +213,8 @@ namespace App
                         }
                         else if (symbol <= 285)
                         {
-                            int length = DecodeLength(this.bitReader, symbol);
-                            this.pendingLength = length;
-                            int distance = DecodeDistance(this.bitReader, this.huffmanCodes.Distances);
-                            this.pendingDistance = distance;
+                            this.pendingLength = DecodeLength(this.bitReader, symbol);
+                            this.pendingDistance = DecodeDistance(this.bitReader, this.huffmanCodes.Distances);
                             this.CopyPending(buffer, ref offset, ref count);
                         }
                     }

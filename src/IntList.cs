@@ -39,9 +39,7 @@ namespace App
                 this.items = larger;
             }
             this.items[this.count] = value;
-            int index = this.count;
-            this.count = index + 1;
-            return index;
+            return this.count++;
         }
 
         /// <summary>
