@@ -234,19 +234,19 @@ namespace App
                 // written yet. When the length exceeds the distance, the chunk repeats. For
                 // example, distance 2 and length 5 over "ab" produce "ababa".
                 byte[] data = this.window.ReadFromHistory(this.pendingDistance, Math.Min(length, this.pendingDistance));
-                count = count - length;
-                this.pendingLength = this.pendingLength - length;
+                count -= length;
+                this.pendingLength -= length;
                 while (length > data.Length)
                 {
                     Array.Copy(data, 0, buffer, offset, data.Length);
-                    offset = offset + data.Length;
+                    offset += data.Length;
                     length -= data.Length;
                     // Each chunk is written to the window as it is emitted, so the history stays
                     // in step with the output.
                     this.window.Write(data, 0, data.Length);
                 }
                 Array.Copy(data, 0, buffer, offset, length);
-                offset = offset + length;
+                offset += length;
                 this.window.Write(data, 0, length);
             }
 
@@ -263,7 +263,7 @@ namespace App
                     {
                         break;
                     }
-                    count = count - read;
+                    count -= read;
                 }
                 return count <= 0;
             }
@@ -439,14 +439,14 @@ namespace App
 
             internal int ReadBits(int count)
             {
-                this.BitPosition = this.BitPosition + count;
+                this.BitPosition += count;
                 int needed = count - (this.bitsAvailable - this.bitsConsumed);
                 while (needed > 0)
                 {
                     // At end of stream ReadByte returns -1, and the checked cast then throws
                     // OverflowException.
-                    this.bitBuffer = this.bitBuffer | checked((uint)this.stream.ReadByte()) << this.bitsAvailable;
-                    this.bitsAvailable = this.bitsAvailable + 8;
+                    this.bitBuffer |= checked((uint)this.stream.ReadByte()) << this.bitsAvailable;
+                    this.bitsAvailable += 8;
                     needed -= 8;
                 }
                 int result = (int)(this.bitBuffer >> this.bitsConsumed) & ((1 << count) - 1);
@@ -524,7 +524,7 @@ namespace App
 
             internal void Write(byte[] data, int offset, int count)
             {
-                this.TotalWritten = this.TotalWritten + count;
+                this.TotalWritten += count;
                 // Only the last WindowSize bytes of the data are kept here, and position
                 // restarts at 0.
                 if (count >= this.WindowSize)
