@@ -258,7 +258,7 @@ namespace App
                 byte[] buffer = new byte[1024];
                 while (count > 0)
                 {
-                    int read = this.Read(buffer, 0, Math.Min(1024, count));
+                    int read = this.Read(buffer, 0, Math.Min(buffer.Length, count));
                     if (read <= 0)
                     {
                         break;
@@ -271,7 +271,7 @@ namespace App
             public void Flush()
             {
                 byte[] buffer = new byte[1024];
-                while (this.Read(buffer, 0, 1024) > 0)
+                while (this.Read(buffer, 0, buffer.Length) > 0)
                 {
                 }
             }
@@ -332,7 +332,7 @@ namespace App
                 int distanceCount = reader.ReadBits(5) + 1;
                 int codeLengthCount = reader.ReadBits(4) + 4;
                 int[] order = HuffmanTables.CodeLengthOrder;
-                int[] codeLengthLengths = new int[19];
+                int[] codeLengthLengths = new int[order.Length];
                 for (int i = 0; i < codeLengthCount; i++)
                 {
                     // Code-length code lengths arrive in the permuted CodeLengthOrder. Unlisted
