@@ -1,11 +1,11 @@
 namespace App
 {
     /// <summary>
-    /// One code entry, holding its symbol value and its bit length.
+    /// One code entry, holding its canonical code and its bit length.
     /// </summary>
     internal struct CodeEntry
     {
-        public int Symbol;
+        public int Code;
 
         public int Length;
     }

@@ -52,7 +52,7 @@ namespace App
         }
 
         /// <summary>
-        /// Gives each entry whose Length is above 0 its canonical code in Symbol: shorter codes
+        /// Gives each entry whose Length is above 0 its canonical code in Code: shorter codes
         /// first, and within one length in index order.
         /// </summary>
         internal static void AssignCodes(CodeEntry[] codes)
@@ -74,7 +74,7 @@ namespace App
             {
                 if (codes[i].Length > 0)
                 {
-                    codes[i].Symbol = nextCode[codes[i].Length]++;
+                    codes[i].Code = nextCode[codes[i].Length]++;
                 }
             }
         }
@@ -102,7 +102,7 @@ namespace App
                 HuffmanNode node = root;
                 for (int bit = codes[i].Length - 1; bit >= 0; bit--)
                 {
-                    bool one = ((codes[i].Symbol >> bit) & 1) > 0;
+                    bool one = ((codes[i].Code >> bit) & 1) > 0;
                     HuffmanNode child = one ? node.OneChild : node.ZeroChild;
                     if (child == null)
                     {
