@@ -138,12 +138,12 @@ namespace App
         private static HuffmanCodes CreateFixedCodes()
         {
             int[] literalLengths = new int[288];
-            for (int i = 0; i < 288; i++)
+            for (int i = 0; i < literalLengths.Length; i++)
             {
                 literalLengths[i] = i < 144 ? 8 : i < 256 ? 9 : i < 280 ? 7 : 8;
             }
             int[] distanceLengths = new int[32];
-            for (int i = 0; i < 32; i++)
+            for (int i = 0; i < distanceLengths.Length; i++)
             {
                 distanceLengths[i] = 5;
             }
